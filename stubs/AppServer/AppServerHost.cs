@@ -68,7 +68,7 @@ namespace AppServer
 
         /// <summary>
         /// Reads the preamble, then answers each sized envelope until the end record. A connection
-        /// that sends nothing for idleSeconds is closed, as the real server's inactivity timeout does.
+        /// that sends nothing for idleSeconds is aborted, as the real server's inactivity timeout does.
         /// </summary>
         void Serve(TcpClient client)
         {

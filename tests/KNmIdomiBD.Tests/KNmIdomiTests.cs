@@ -270,7 +270,7 @@ namespace KNmIdomiBD.Tests
         }
 
         [Fact]
-        public void ProcesarRunsToItsEndWhileProgresoIsPolled()
+        public async Task ProcesarRunsToItsEndWhileProgresoIsPolled()
         {
             KNmIdomi worker = LogIn(Server, "ana"), watcher = LogIn(Server, "eva");
             object dataOut, progressOut;
@@ -282,9 +282,9 @@ namespace KNmIdomiBD.Tests
                 int percent = watcher.Progreso(new object[] { "largo" }, out progressOut, out progressError);
                 if (percent > 0 && percent < 100)
                     seen = percent;
-                Thread.Sleep(50);
+                await Task.Delay(50);
             }
-            Assert.Equal(1, run.Result);
+            Assert.Equal(1, await run);
             Assert.InRange(seen, 1, 99);
             Assert.Equal(100, watcher.Progreso(new object[] { "largo" }, out progressOut, out progressError));
             Assert.Equal(new object[] { 10, 10 }, progressOut);
