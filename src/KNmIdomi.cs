@@ -50,12 +50,14 @@ namespace KNmIdomiBD
         }
      
         /// <summary>
-        /// Each call replaces the channel. The earlier one is not closed here, and only the current
-        /// channel is released by Dispose.
+        /// Each call replaces the channel. The earlier one is aborted here, as it may be faulted or
+        /// still waiting on a timed-out call, and only the current channel is released by Dispose.
         /// </summary>
         public void Set_Appserver(string valueA, string valueB)
         {
             g_valueA = valueA; g_valueB = valueB;
+            if (com != null)
+                ((IClientChannel)com).Abort();
             var client = new ServiceWrapper<ServiceReference.IAppServerWcf>(valueA, valueB);          
             com = client.Channel;            
         }
@@ -236,7 +238,8 @@ namespace KNmIdomiBD
         
         /// <summary>
         /// Stores the input first, so that InicializaServer can replay the same credentials later.
-        /// A transport error here is returned as 0 with its message instead of being thrown. A cast
+        /// A transport error here is returned as 1, a failed login, with its message instead of
+        /// being thrown, so that InicializaServer does not retry without a session. A cast
         /// failure on non-array input goes to the generic catch.
         /// </summary>
         public int ProgramLogin(Object p_data_in, out object p_data_out, out string p_txtError)
@@ -255,9 +258,9 @@ namespace KNmIdomiBD
             catch (FaultException ex)
             { throw new COMException(ex.Message); }
             catch (CommunicationException ex)
-            { p_data_out = 0; p_txtError = ex.Message; return 0; }
+            { p_data_out = 0; p_txtError = ex.Message; return 1; }
             catch (TimeoutException ex)
-            { p_data_out = 0; p_txtError = ex.Message; return 0; }
+            { p_data_out = 0; p_txtError = ex.Message; return 1; }
             catch (Exception ex)
             { throw new COMException(ex.Message); }
         }

@@ -63,7 +63,7 @@ namespace KNmIdomiBD.Tests
             object dataOut;
             string error;
             idomi.Set_Appserver("localhost", closedPort);
-            Assert.Equal(0, idomi.ProgramLogin(new object[] { "ana", "clave" }, out dataOut, out error));
+            Assert.Equal(1, idomi.ProgramLogin(new object[] { "ana", "clave" }, out dataOut, out error));
             Assert.NotEmpty(error);
 
             idomi.Set_Appserver("localhost", Server.Port.ToString());
