@@ -46,7 +46,7 @@ namespace KNmIdomiBD
             // A login result of 1 counts as failure, and the server's error text becomes the COM
             // error. Before any login, g_data_in is null and the replayed call sends a null array.
             if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
-                throw new System.Runtime.InteropServices.COMException(g_Txterror);
+                throw new COMException(g_Txterror);
         }
      
         /// <summary>
@@ -251,7 +251,7 @@ namespace KNmIdomiBD
                 g_data_in = p_data_in;
                 object[] paData = (object[])p_data_in;
                 object[] pdataOUT;
-                int retorno = (int)com.ProgramLogin(paData, out pdataOUT, out p_txtError);
+                int retorno = com.ProgramLogin(paData, out pdataOUT, out p_txtError);
                 p_data_out = pdataOUT;
                 return retorno;
             }
@@ -281,7 +281,7 @@ namespace KNmIdomiBD
             try
             {
                 object[] pdataOUT;
-                int retorno = (int)com.Generic(paData, out pdataOUT);
+                int retorno = com.Generic(paData, out pdataOUT);
                 pDataOUT = pdataOUT;
                 return retorno;
             }
@@ -301,7 +301,7 @@ namespace KNmIdomiBD
         public DateTime BuscarFechaServidor()
         {
             try
-            { return (DateTime)com.BuscarFechaServidor(); }
+            { return com.BuscarFechaServidor(); }
             catch (FaultException ex)
             { throw new COMException(ex.Message); }
             catch (CommunicationException ex)
@@ -350,7 +350,7 @@ namespace KNmIdomiBD
             try
             {
                 object[] paData = (object[])pDataIN;
-                int retorno = (int)com.GenerarRMT(paData);
+                int retorno = com.GenerarRMT(paData);
                 return retorno;
             }
             catch (FaultException ex)
@@ -389,7 +389,7 @@ namespace KNmIdomiBD
 
             try
             { paData = (object[])pDataIN;
-                retorno = (int)com.EjecutarSQL(paData, out pdataOUT, out pStError);
+                retorno = com.EjecutarSQL(paData, out pdataOUT, out pStError);
                 pDataOUT = pdataOUT;
                 return retorno;
             }
@@ -402,7 +402,7 @@ namespace KNmIdomiBD
                 // The cast is repeated because the assignment inside the try does not count as
                 // definitely assigned in the catch.
                 paData = (object[])pDataIN;
-                retorno = (int)com.EjecutarSQL(paData, out pdataOUT, out pStError);
+                retorno = com.EjecutarSQL(paData, out pdataOUT, out pStError);
                 pDataOUT = pdataOUT;
                 return retorno;
             }
@@ -410,7 +410,7 @@ namespace KNmIdomiBD
             {
                 InicializaServer();
                 paData = (object[])pDataIN;
-                retorno = (int)com.EjecutarSQL(paData, out pdataOUT, out pStError);
+                retorno = com.EjecutarSQL(paData, out pdataOUT, out pStError);
                 pDataOUT = pdataOUT;
                 return retorno;
             }
@@ -429,7 +429,7 @@ namespace KNmIdomiBD
                 object[] paData = (object[])pDataIn;
                 object[] pdataOUT;
                 int retorno;
-                retorno = (int)com.Procesar(paData, out pdataOUT, out pStError);
+                retorno = com.Procesar(paData, out pdataOUT, out pStError);
                 pDataOut = pdataOUT;
                 return retorno;
             }
@@ -459,7 +459,7 @@ namespace KNmIdomiBD
             try
             {
                 paData = (object[])pDataIn;
-                retorno = (int)com.Progreso(paData, out pdataOUT, out pStError);
+                retorno = com.Progreso(paData, out pdataOUT, out pStError);
                 
                 pDataOut = pdataOUT;
                 return retorno;
@@ -470,7 +470,7 @@ namespace KNmIdomiBD
             {
                 InicializaServer();
                 paData = (object[])pDataIn;
-                retorno = (int)com.Progreso(paData, out pdataOUT, out pStError);
+                retorno = com.Progreso(paData, out pdataOUT, out pStError);
                 
                 pDataOut = pdataOUT;
                 return retorno;
@@ -479,7 +479,7 @@ namespace KNmIdomiBD
             {
                 InicializaServer();
                 paData = (object[])pDataIn;
-                retorno = (int)com.Progreso(paData, out pdataOUT, out pStError);
+                retorno = com.Progreso(paData, out pdataOUT, out pStError);
                 pDataOut = pdataOUT;
                 return retorno;
             }
