@@ -12,7 +12,8 @@ namespace KNmIdomiBD
     public interface IKNmIdomi
     {
         /// <summary>
-        /// Call this before any other member. Until it runs, the channel is null.
+        /// Call this before any other member. Until it runs, the channel is null. valueA is the
+        /// application server's host and valueB its TCP port.
         /// </summary>
         void Set_Appserver(string valueA, string valueB);
         int ProgramLogin(Object p_data_in, out object p_data_out, out string p_txtError);

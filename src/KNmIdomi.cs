@@ -29,7 +29,7 @@ namespace KNmIdomiBD
         /// session without the caller.
         /// </summary>
         object g_data_in, g_data_out;
-        string g_Txterror, g_valueA, g_valueB;
+        string g_Txterror, g_host, g_port;
 
         public KNmIdomi()
         { 
@@ -42,7 +42,7 @@ namespace KNmIdomiBD
         /// </summary>
         private void InicializaServer()
         {
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_host, g_port);
             // A login result of 1 counts as failure, and the server's error text becomes the COM
             // error. Before any login, g_data_in is null and the replayed call sends a null array.
             if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
@@ -55,7 +55,7 @@ namespace KNmIdomiBD
         /// </summary>
         public void Set_Appserver(string valueA, string valueB)
         {
-            g_valueA = valueA; g_valueB = valueB;
+            g_host = valueA; g_port = valueB;
             if (com != null)
                 ((IClientChannel)com).Abort();
             var client = new ServiceWrapper<ServiceReference.IAppServerWcf>(valueA, valueB);          
