@@ -58,8 +58,7 @@ namespace KNmIdomiBD
             g_host = valueA; g_port = valueB;
             if (com != null)
                 ((IClientChannel)com).Abort();
-            var client = new ServiceWrapper<ServiceReference.IAppServerWcf>(valueA, valueB);          
-            com = client.Channel;            
+            com = new ServiceWrapper<ServiceReference.IAppServerWcf>(valueA, valueB).Channel;
         }
 
         public object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount, ref object OwnerData)
@@ -350,8 +349,7 @@ namespace KNmIdomiBD
             try
             {
                 object[] paData = (object[])pDataIN;
-                int retorno = com.GenerarRMT(paData);
-                return retorno;
+                return com.GenerarRMT(paData);
             }
             catch (FaultException ex)
             { throw new COMException(ex.Message); }
@@ -428,8 +426,7 @@ namespace KNmIdomiBD
             {
                 object[] paData = (object[])pDataIn;
                 object[] pdataOUT;
-                int retorno;
-                retorno = com.Procesar(paData, out pdataOUT, out pStError);
+                int retorno = com.Procesar(paData, out pdataOUT, out pStError);
                 pDataOut = pdataOUT;
                 return retorno;
             }
